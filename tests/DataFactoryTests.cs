@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.IO;
+using System.Reflection;
+using System.Threading.Tasks;
 using SqlServer;
 using TBManager.Helper;
 using Xunit;
@@ -52,6 +54,11 @@ namespace Tests
             Assert.Equal(3L, DataFactory.ExecuteScalar("SELECT COUNT(*) FROM fruit"));
             Assert.Equal("0.5", DataFactory.ExecuteScalar("fruit", "name", "plum", "price"));
             Assert.Equal("", DataFactory.ExecuteScalar("fruit", "name", "kiwi", "price"));
+            // calls at the same time, as in a web application, each get their own answer
+            var values = new object[50];
+            Parallel.For(0, values.Length, i => values[i] = DataFactory.ExecuteScalar("SELECT " + i));
+            for (int i = 0; i < values.Length; i++)
+                Assert.Equal((long)i, values[i]);
         }
 
         [Fact]
@@ -75,12 +82,14 @@ namespace Tests
         [Fact]
         public void FailuresGiveTheDocumentedAnswers()
         {
-            Assert.Equal(0, DataFactory.GetDataTableSql("SELECT * FROM nothing").Columns.Count);
-            Assert.Equal(-1, DataFactory.ExecuteNonQuerySql("DELETE FROM nothing"));
-            Assert.Null(DataFactory.ExecuteScalar("SELECT * FROM nothing"));
-            Assert.Equal("", DataFactory.ExecuteScalar("nothing", "name", "plum", "price"));
+            Assert.Throws<SqlException>(() => DataFactory.GetDataTableSql("SELECT * FROM nothing"));
+            Assert.Throws<SqlException>(() => DataFactory.ExecuteNonQuerySql("DELETE FROM nothing"));
+            Assert.Throws<SqlException>(() => DataFactory.ExecuteScalar("SELECT * FROM nothing"));
+            Assert.Throws<SqlException>(() => DataFactory.ExecuteScalar("nothing", "name", "plum", "price"));
             Assert.Null(DataFactory.ExecuteSql("SELECT * FROM nothing"));
-            Assert.Equal(0, DataFactory.GetDataTableProc("nothing").Columns.Count);
+            var conn = (SqlConnection)typeof(DataFactory).GetField("_conn", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Assert.Equal(ConnectionState.Closed, conn.State);
+            Assert.Throws<SqlException>(() => DataFactory.GetDataTableProc("nothing"));
             Assert.Null(DataFactory.GetDataTableProc("nothing", null));
             Assert.Null(DataFactory.GetDataSetProc("nothing", null));
         }

@@ -11,16 +11,20 @@ using System.Configuration;
 namespace TBManager.Helper
 {
     /// <summary>
-    /// All state is held in static fields shared by every call. Each public method replaces the
-    /// connection and command with new ones.
+    /// All state is held in static fields, one set per thread, so calls made at the same time do
+    /// not share them. Each public method replaces the connection and command with new ones.
     /// </summary>
     public class DataFactory
     {
 
         #region 私有变量
+        [ThreadStatic]
         private static SqlConnection _conn = null;
+        [ThreadStatic]
         private static SqlCommand _cmd = null;
+        [ThreadStatic]
         private static SqlDataAdapter _adp = null;
+        [ThreadStatic]
         private static DataSet _ds = null;
         //只进流
         private static SqlDataReader _reader = null;
@@ -66,7 +70,7 @@ namespace TBManager.Helper
         /// <returns>DataTable</returns>
         public static DataTable GetDataTableSql(string sql)
         {
-            // Any exception yields an empty DataTable, so a failed query looks the same as one
+            // Any exception is passed on to the caller, so a failed query is not taken for one
             // that returned no rows.
             try
             {
@@ -77,12 +81,12 @@ namespace TBManager.Helper
                 _adp = new SqlDataAdapter(sql, _conn);
                 _adp.Fill(_ds);
                 // Only the first result set is returned. A statement with no result set makes this
-                // throw, which also ends in an empty table.
+                // throw.
                 return _ds.Tables[0];
             }
             catch (Exception e)
             {
-                return new DataTable();
+                throw;
             }
             finally
             {
@@ -112,9 +116,9 @@ namespace TBManager.Helper
             }
             catch (Exception e)
             {
-                // A return of -1 stands for failure, but ExecuteNonQuery also returns -1 for
-                // statements that report no affected row count.
-                return -1;
+                // -1 is what ExecuteNonQuery returns for statements that report no affected row
+                // count, so a failure is passed on instead.
+                throw;
             }
             finally
             {
@@ -143,9 +147,9 @@ namespace TBManager.Helper
             }
             catch (Exception e)
             {
-                // A null result means either an error or no rows. A NULL first cell comes back as
-                // DBNull.Value, not null.
-                return null;
+                // A null result means no rows, so an error is passed on. A NULL first cell comes
+                // back as DBNull.Value, not null.
+                throw;
             }
             finally
             {
@@ -179,7 +183,7 @@ namespace TBManager.Helper
                 // A null value is sent as an empty string, so it never matches a NULL column.
                 _cmd.Parameters.AddWithValue("@value", value ?? "");
                 object obj = _cmd.ExecuteScalar();
-                // A missing row and an exception both end in an empty string.
+                // A missing row ends in an empty string; an exception is passed on.
                 if (obj != null)
                 {
                     return obj.ToString();
@@ -191,7 +195,7 @@ namespace TBManager.Helper
             }
             catch (Exception e)
             {
-                return "";
+                throw;
             }
             finally
             {
@@ -219,8 +223,6 @@ namespace TBManager.Helper
                 _adp = new SqlDataAdapter(_cmd);
                 DataSet ds = new DataSet();
                 _adp.Fill(ds);
-                // The connection is closed only on success. With no finally block, an exception
-                // returns null and skips this close.
                 _conn.Close();
                 _adp.Dispose();
                 return ds;
@@ -228,6 +230,15 @@ namespace TBManager.Helper
             catch (Exception e)
             {
                 return null;
+            }
+            finally
+            {
+                _cmd.Dispose();
+                if (_conn.State == ConnectionState.Open)
+                {
+                    _conn.Close();
+                }
+                _conn.Dispose();
             }
 
         }
@@ -255,9 +266,9 @@ namespace TBManager.Helper
             }
             catch (Exception e)
             {
-                // This overload returns an empty table on error, but the overload with parameters
-                // returns null. Callers must handle both.
-                return new DataTable();
+                // This overload passes an error on, but the overload with parameters returns null.
+                // Callers must handle both.
+                throw;
             }
             finally
             {
