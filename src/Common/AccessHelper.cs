@@ -10,7 +10,7 @@ namespace Common
         /// This is read once, when the class is first used, so a later change of working directory
         /// has no effect.
         /// </summary>
-        private static string exePath = Environment.CurrentDirectory;
+        private static string workingDirectory = Environment.CurrentDirectory;
         /// <summary>
         /// 查询结果封装成DataTable类型
         /// </summary>
@@ -22,7 +22,7 @@ namespace Common
         {
             // The path is the working directory joined directly to db with no separator, so db
             // must start with one, e.g. "\data.mdb". The Jet 4.0 provider opens .mdb files.
-            OleDbConnection conn = new OleDbConnection("provider=Microsoft.Jet.OLEDB.4.0;data source=" + exePath + db + ";jet oledb:database password=" + password);
+            OleDbConnection conn = new OleDbConnection("provider=Microsoft.Jet.OLEDB.4.0;data source=" + workingDirectory + db + ";jet oledb:database password=" + password);
             //创建数据库连接
             try
             {
