@@ -111,8 +111,7 @@ namespace TBManager.Helper
             {
                 getSqlDbCmd();
                 _cmd.CommandText = sql;
-                int result = _cmd.ExecuteNonQuery();
-                return result;
+                return _cmd.ExecuteNonQuery();
             }
             catch (Exception e)
             {
@@ -142,8 +141,7 @@ namespace TBManager.Helper
             {
                 getSqlDbCmd();
                 _cmd.CommandText = sql;
-                object result = _cmd.ExecuteScalar();
-                return result;
+                return _cmd.ExecuteScalar();
             }
             catch (Exception e)
             {
