@@ -221,7 +221,6 @@ namespace TBManager.Helper
                 _adp = new SqlDataAdapter(_cmd);
                 DataSet ds = new DataSet();
                 _adp.Fill(ds);
-                _conn.Close();
                 _adp.Dispose();
                 return ds;
             }
